@@ -43,16 +43,14 @@ namespace SDFI
             // The response is parsed as XML whatever the HTTP status; a non-XML body throws
             // XmlException and nothing is saved.
             xmlDoc.LoadXml(stringresponse);
-            // Saved with a backslash separator, while the list functions use '/'; both are
-            // accepted as separators on Windows.
-            xmlDoc.Save(CheminXmlRetour + "\\RetourDepot.xml");
+            xmlDoc.Save(CheminXmlRetour + "/RetourDepot.xml");
         }
 
         /// <summary>
-        /// Requests the file with this identifier; the response content is read into a local and
-        /// not written anywhere.
+        /// Requests the file with this identifier and writes the response's bytes, as they came, to
+        /// CheminXmlRetour under the identifier's name.
         /// </summary>
-        private static void TelechargementSDFI(string LogSDFI, string PassSDFI, string UrlSDFI, string IdentifiantFichier)
+        private static void TelechargementSDFI(string LogSDFI, string PassSDFI, string UrlSDFI, string IdentifiantFichier, string CheminXmlRetour)
         {
             HttpClient httpClient = new HttpClient();
             var authToken = Encoding.ASCII.GetBytes(LogSDFI + ":" + PassSDFI);
@@ -61,6 +59,7 @@ namespace SDFI
             httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("octet/stream"));
             HttpResponseMessage response = httpClient.GetAsync("fichier/" + IdentifiantFichier).Result;
             HttpContent content = response.Content;
+            File.WriteAllBytes(CheminXmlRetour + "/" + IdentifiantFichier, content.ReadAsByteArrayAsync().Result);
         }
 
         /// <summary>
@@ -191,7 +190,7 @@ namespace SDFI
                     ListeFichierSDFI(LogSDFI, PassSDFI, UrlSDFI, CheminXmlRetour);
                     break;
                 case "Telechargement":
-                    TelechargementSDFI(LogSDFI, PassSDFI, UrlSDFI, IdentifiantFichier);
+                    TelechargementSDFI(LogSDFI, PassSDFI, UrlSDFI, IdentifiantFichier, CheminXmlRetour);
                     break;
             }
             
