@@ -6,8 +6,7 @@ using System.Xml.Linq;
 
 var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
-string login = app.Configuration["login"];
-string password = app.Configuration["password"];
+string attendu = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(app.Configuration["login"] + ":" + app.Configuration["password"]));
 string dossier = Path.GetFullPath(app.Configuration["dossier"]);
 string dossierDepots = Path.Combine(dossier, "depots");
 var depots = new List<XElement>();
@@ -16,9 +15,7 @@ string Maintenant() => DateTime.Now.ToString("s");
 
 app.Use(async (context, next) =>
 {
-    string entete = context.Request.Headers.Authorization.ToString();
-    string attendu = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(login + ":" + password));
-    if (entete != attendu)
+    if (context.Request.Headers.Authorization.ToString() != attendu)
     {
         context.Response.StatusCode = 401;
         return;
