@@ -16,10 +16,8 @@ namespace SDFI
         /// </summary>
         private static void DepotSDFI(string LogSDFI, string PassSDFI, string UrlSDFI, string NomFichierExport, string CheminFichierAExport , string CheminXmlRetour)
         {
-            // The file is decoded as text and re-encoded as UTF-8, so the bytes sent can differ
-            // from the bytes on disk.
-            string Contenu = File.ReadAllText((CheminFichierAExport ?? ""));
-            byte[] Contenubyte = Encoding.UTF8.GetBytes(Contenu);
+            // The file's bytes are sent as they are on disk.
+            byte[] Contenubyte = File.ReadAllBytes((CheminFichierAExport ?? ""));
             HttpClient httpClient = new HttpClient();
             // Basic credentials are "login:password" in ASCII, then Base64; non-ASCII characters
             // become '?' before encoding.
@@ -56,7 +54,7 @@ namespace SDFI
             var authToken = Encoding.ASCII.GetBytes(LogSDFI + ":" + PassSDFI);
             httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(authToken));
             httpClient.BaseAddress = new Uri(UrlSDFI);
-            httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("octet/stream"));
+            httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/octet-stream"));
             HttpResponseMessage response = httpClient.GetAsync("fichier/" + IdentifiantFichier).Result;
             HttpContent content = response.Content;
             File.WriteAllBytes(CheminXmlRetour + "/" + IdentifiantFichier, content.ReadAsByteArrayAsync().Result);

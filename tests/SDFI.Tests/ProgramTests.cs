@@ -79,6 +79,12 @@ namespace SDFI.Tests
 
             Assert.Equal("export_été.txt", Lire("RetourDepot.xml").SelectSingleNode("//nom").InnerText);
             Assert.Equal(File.ReadAllBytes(chemin), File.ReadAllBytes(Path.Combine(serveur.Dossier, "depots", "export_été.txt")));
+
+            // A file that is not UTF-8 (here Latin-1) is sent byte for byte.
+            byte[] latin1 = System.Text.Encoding.Latin1.GetBytes("Numéro 42");
+            File.WriteAllBytes(chemin, latin1);
+            Lancer("Depot", "CheminFichierAExport=" + chemin + "\nNomFichierExport=latin1.txt");
+            Assert.Equal(latin1, File.ReadAllBytes(Path.Combine(serveur.Dossier, "depots", "latin1.txt")));
         }
 
         [Fact]
