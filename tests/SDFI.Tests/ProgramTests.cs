@@ -57,10 +57,10 @@ namespace SDFI.Tests
             typeof(Program).Assembly.EntryPoint.Invoke(null, new object[] { new[] { parametres } });
         }
 
-        private string Deposer(string nom, string contenu)
+        private string Deposer(string nom, byte[] contenu)
         {
             string chemin = Path.Combine(retour, "a_exporter.txt");
-            File.WriteAllText(chemin, contenu);
+            File.WriteAllBytes(chemin, contenu);
             Lancer("Depot", "CheminFichierAExport=" + chemin + "\nNomFichierExport=" + nom);
             return chemin;
         }
@@ -75,23 +75,18 @@ namespace SDFI.Tests
         [Fact]
         public void Depot_EnvoieLeFichierEtGardeLaReponseDansCheminXmlRetour()
         {
-            string chemin = Deposer("export_été.txt", "Numéro 42");
+            // A file that is not UTF-8 (here Latin-1) is sent byte for byte.
+            string chemin = Deposer("export_été.txt", System.Text.Encoding.Latin1.GetBytes("Numéro 42"));
 
             Assert.Equal("export_été.txt", Lire("RetourDepot.xml").SelectSingleNode("//nom").InnerText);
             Assert.Equal(File.ReadAllBytes(chemin), File.ReadAllBytes(Path.Combine(serveur.Dossier, "depots", "export_été.txt")));
-
-            // A file that is not UTF-8 (here Latin-1) is sent byte for byte.
-            byte[] latin1 = System.Text.Encoding.Latin1.GetBytes("Numéro 42");
-            File.WriteAllBytes(chemin, latin1);
-            Lancer("Depot", "CheminFichierAExport=" + chemin + "\nNomFichierExport=latin1.txt");
-            Assert.Equal(latin1, File.ReadAllBytes(Path.Combine(serveur.Dossier, "depots", "latin1.txt")));
         }
 
         [Fact]
         public void JournalDepot_ListeLesDepots()
         {
-            Deposer("journal1.txt", "un");
-            Deposer("journal2.txt", "deux");
+            Deposer("journal1.txt", "un"u8.ToArray());
+            Deposer("journal2.txt", "deux"u8.ToArray());
             Lancer("JournalDepot");
 
             var noms = Lire("RetourListeDepot.xml").SelectNodes("//nom").Cast<XmlNode>().Select(n => n.InnerText).ToList();
