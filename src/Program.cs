@@ -17,7 +17,7 @@ namespace SDFI
         private static void DepotSDFI(string LogSDFI, string PassSDFI, string UrlSDFI, string NomFichierExport, string CheminFichierAExport , string CheminXmlRetour)
         {
             // The file's bytes are sent as they are on disk.
-            byte[] Contenubyte = File.ReadAllBytes((CheminFichierAExport ?? ""));
+            byte[] Contenubyte = File.ReadAllBytes(CheminFichierAExport);
             HttpClient httpClient = new HttpClient();
             // Basic credentials are "login:password" in ASCII, then Base64; non-ASCII characters
             // become '?' before encoding.
@@ -133,7 +133,7 @@ namespace SDFI
             string CheminXmlRetour = "";
 
             // args[0] is required; running without arguments throws IndexOutOfRangeException.
-            FichierParams = System.IO.File.ReadAllLines(args[0]) ;
+            FichierParams = File.ReadAllLines(args[0]);
 
             foreach (string read in FichierParams)
             {
